@@ -130,7 +130,7 @@ namespace TerraChat.Chat
                     if (argument.Length == 1 && char.IsDigit(argument[0]))
                         return new ChatCommand
                         {
-                            Kind = sub == "mute" ? ChatCommandKind.Mute : ChatCommandKind.Unmute,
+                            Kind = sub == "mute" ? ChatCommandKind.MuteChannel : ChatCommandKind.UnmuteChannel,
                             Channel = argument[0] - '0'
                         };
                     return Admin(sub, argument);
