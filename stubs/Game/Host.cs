@@ -24,7 +24,10 @@ namespace TerraChat.Game
         private readonly List<GameObject> world = new List<GameObject>();
         private readonly TextWriter screen;
         private GameObject hovered;
-        private string shown = string.Empty, clipboard, focus;
+        private string clipboard, focus;
+
+        // The screen as last printed.
+        public string Shown { get; private set; } = string.Empty;
 
         public Host(string gameFolder, string characterName, TextWriter output)
         {
@@ -192,8 +195,8 @@ namespace TerraChat.Game
             foreach (TMP_Text text in Canvas.GetComponentsInChildren<TMP_Text>())
                 if (text.GetParsedText().Length > 0)
                     now.AppendLine("| " + text.GetParsedText().Replace("\n", "\n| "));
-            if (now.ToString() != shown)
-                screen.Write("----- screen -----\n" + (shown = now.ToString()));
+            if (now.ToString() != Shown)
+                screen.Write("----- screen -----\n" + (Shown = now.ToString()));
             if (GUIUtility.systemCopyBuffer != clipboard)
                 screen.WriteLine("[clipboard] " + (clipboard = GUIUtility.systemCopyBuffer));
             string state = "[game] chat focus " + global::Chat.instance.HasFocus() + ", cursor " + ZCursor.LockState;
