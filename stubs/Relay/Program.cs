@@ -282,7 +282,8 @@ sealed class Relay(string[] admins, string motd, string invite)
                 {
                     await Send(o, cmd == "ban" ? new JsonObject { ["t"] = "error", ["code"] = "banned", ["text"] = "You are banned" + span + "." }
                         : new JsonObject { ["t"] = "system", ["level"] = "warn", ["text"] = "You were kicked." });
-                    await o.Socket.CloseAsync(WebSocketCloseStatus.PolicyViolation, cmd, CancellationToken.None);
+                    try { await o.Socket.CloseOutputAsync(WebSocketCloseStatus.PolicyViolation, cmd, CancellationToken.None); }
+                    catch (Exception) { }
                 }
                 break;
             case "unban":
