@@ -14,6 +14,7 @@ using Steamworks;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.UI;
 
 namespace TerraChat.Game
 {
@@ -190,7 +191,7 @@ namespace TerraChat.Game
                 RectTransform rect = (RectTransform)child;
                 if (group != null && child.gameObject.activeSelf)
                     now.AppendLine("[" + child.name + " at " + rect.anchoredPosition.x + "," + rect.anchoredPosition.y + " size "
-                        + rect.sizeDelta.x + "x" + rect.sizeDelta.y + " opacity " + group.alpha + "]");
+                        + rect.sizeDelta.x + "x" + rect.sizeDelta.y + " opacity " + group.alpha + " background " + child.GetComponent<Image>().color.a + "]");
             }
             foreach (TMP_Text text in Canvas.GetComponentsInChildren<TMP_Text>())
                 if (text.GetParsedText().Length > 0)

@@ -290,11 +290,11 @@ namespace TerraChat.Tests
         [Fact]
         public void J17_WindowPlacementDragLinksKeysAndBadges()
         {
-            using (World w = new World("[Window]\nX = 100\nY = 50\nWidth = 400\nHeight = 200\nIdleOpacity = 0.3\nFontSize = 20\n[Ranks]\nShowBadges = false\n"))
+            using (World w = new World("[Window]\nX = 100\nY = 50\nWidth = 400\nHeight = 200\nIdleOpacity = 0.3\nBackgroundOpacity = 0.5\nFontSize = 20\n[Ranks]\nShowBadges = false\n"))
             {
-                w.Until(() => w.Shown.Contains("[TerraChat at 100,50 size 400x200 opacity 0.3]"));
+                w.Until(() => w.Shown.Contains("[TerraChat at 100,50 size 400x200 opacity 0.3 background 0.5]"));
                 w.Host.Handle("#hover TerraChat");
-                Assert.Contains("opacity 1]", w.Shown);
+                Assert.Contains("opacity 1 background", w.Shown);
                 w.Host.Handle("#drag TerraChat 10 -20");
                 Assert.Contains("[TerraChat at 110,30", w.Shown);
                 Assert.Contains("X = 110\n\n## Window bottom edge.\nY = 30\n", File.ReadAllText(w.Cfg));
