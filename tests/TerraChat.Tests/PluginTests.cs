@@ -13,16 +13,6 @@ namespace TerraChat.Tests
     {
         private const string Token = "0123456789abcdef0123456789abcdef";
 
-        private static void Wait(Func<bool> condition)
-        {
-            DateTime deadline = DateTime.UtcNow.AddSeconds(10);
-            while (!condition())
-            {
-                Assert.True(DateTime.UtcNow < deadline, "timed out");
-                Thread.Sleep(5);
-            }
-        }
-
         [Fact]
         public void RelayClientSendsHelloBeforeQueuedFrames()
         {
@@ -31,9 +21,9 @@ namespace TerraChat.Tests
                 RelayClient client = new RelayClient(null);
                 client.Send(new JObject { ["t"] = "say" });
                 client.Start(peer.Url, new JObject { ["t"] = "hello" });
-                Wait(peer.Accept);
+                World.Wait(peer.Accept);
                 Assert.Equal("hello say", peer.Next()["t"] + " " + peer.Next()["t"]);
-                Wait(() => client.Status == "Online");
+                World.Wait(() => client.Status == "Online");
                 client.Stop();
                 Assert.Equal("Offline", client.Status);
             }
@@ -47,13 +37,13 @@ namespace TerraChat.Tests
                 List<string> log = new List<string>();
                 RelayClient client = new RelayClient(log.Add);
                 client.Start(peer.Url, new JObject { ["t"] = "hello" });
-                Wait(peer.Accept);
+                World.Wait(peer.Accept);
                 peer.Next();
                 peer.SendRaw("not json");
                 peer.Send("{'t':'small'}");
                 peer.SendRaw("{\"t\":\"big\",\"p\":\"" + new string('x', 65536) + "\"}");
-                Wait(() => client.Status == "Offline");
-                Wait(peer.Accept);
+                World.Wait(() => client.Status == "Offline");
+                World.Wait(peer.Accept);
                 Assert.Equal("hello", (string)peer.Next()["t"]);
                 JObject frame;
                 Assert.True(client.TryReceive(out frame) && (string)frame["t"] == "small");
@@ -69,10 +59,10 @@ namespace TerraChat.Tests
             {
                 RelayClient client = new RelayClient(null);
                 client.Start(peer.Url, new JObject { ["t"] = "hello" });
-                Wait(peer.Accept);
+                World.Wait(peer.Accept);
                 peer.Send("{'t':'error','code':'steam_required'}");
                 peer.Drop();
-                Wait(() => client.Status == "Stopped");
+                World.Wait(() => client.Status == "Stopped");
                 JObject frame;
                 Assert.True(client.TryReceive(out frame) && (string)frame["code"] == "steam_required");
                 Assert.True(client.Running);

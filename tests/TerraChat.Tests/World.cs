@@ -122,11 +122,17 @@ namespace TerraChat.Tests
 
         public void Until(Func<bool> condition)
         {
+            Wait(condition, () => Host.Frame(), () => "screen:\n" + Shown + "\nlog:\n" + Log);
+        }
+
+        public static void Wait(Func<bool> condition, Action step = null, Func<string> state = null)
+        {
             DateTime deadline = DateTime.UtcNow.AddSeconds(10);
             while (!condition())
             {
-                Assert.True(DateTime.UtcNow < deadline, "timed out; screen:\n" + Shown + "\nlog:\n" + Log);
-                Host.Frame();
+                Assert.True(DateTime.UtcNow < deadline, "timed out; " + (state == null ? "" : state()));
+                if (step != null)
+                    step();
                 Thread.Sleep(2);
             }
         }
