@@ -6,7 +6,7 @@ using System.Collections.Generic;
 
 namespace Steamworks
 {
-    public enum EResult { k_EResultOK = 1, k_EResultFail = 2 }
+    public enum EResult { k_EResultOK = 1 }
 
     public struct HAuthTicket : IEquatable<HAuthTicket>
     {

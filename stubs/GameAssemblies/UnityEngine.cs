@@ -44,7 +44,6 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         private bool active = true;
         public Transform transform { get; }
-        public GameObject gameObject { get { return this; } }
 
         public GameObject(string name, params Type[] components)
         {
@@ -180,7 +179,6 @@ namespace UnityEngine
     public static class Screen
     {
         public static int width { get { return 1920; } }
-        public static int height { get { return 1080; } }
     }
 
     public static class Time
