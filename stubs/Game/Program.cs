@@ -23,7 +23,13 @@ using (Host host = new Host(args[0], string.Join(" ", args, 1, args.Length - 1),
     while (!lines.IsCompleted)
     {
         if (lines.TryTake(out string line))
-            host.Handle(line);
+        {
+            try { host.Handle(line); }
+            catch (System.Exception e) when (e is System.ArgumentException || e is System.FormatException || e is System.IndexOutOfRangeException)
+            {
+                System.Console.WriteLine("# " + e.Message);
+            }
+        }
         else
             host.Frame();
         Thread.Sleep(33);
