@@ -22,7 +22,6 @@ namespace TerraChat.UI
 
         private readonly TerraChatPlugin plugin;
         private readonly global::Chat chat;
-        private readonly GameObject root;
         private readonly RectTransform rect;
         private readonly CanvasGroup group;
         private readonly WindowPointer pointer;
@@ -42,7 +41,7 @@ namespace TerraChat.UI
 
         internal bool Active { get; private set; }
         internal bool InfoActive { get { return info && info.activeSelf; } }
-        internal bool IsValid { get { return root && chat; } }
+        internal bool IsValid { get { return rect && chat; } }
 
         internal static ChatWindow TryCreate(TerraChatPlugin plugin)
         {
@@ -61,15 +60,14 @@ namespace TerraChat.UI
             float width = plugin.WindowWidth.Value, height = plugin.WindowHeight.Value;
 
             rect = NewUi(TerraChatPlugin.PluginName, canvas.transform);
-            root = rect.gameObject;
             rect.anchorMin = rect.anchorMax = rect.pivot = new Vector2(0f, 0f);
             rect.sizeDelta = new Vector2(width, height);
             // -1 places the window in the bottom-right corner of the screen.
             rect.anchoredPosition = new Vector2(plugin.WindowX.Value < 0f ? Screen.width - width : plugin.WindowX.Value,
                 plugin.WindowY.Value < 0f ? 0f : plugin.WindowY.Value);
-            group = root.AddComponent<CanvasGroup>();
-            root.AddComponent<Image>().color = new Color(0f, 0f, 0f, plugin.BackgroundOpacity.Value);
-            pointer = root.AddComponent<WindowPointer>();
+            group = rect.gameObject.AddComponent<CanvasGroup>();
+            rect.gameObject.AddComponent<Image>().color = new Color(0f, 0f, 0f, plugin.BackgroundOpacity.Value);
+            pointer = rect.gameObject.AddComponent<WindowPointer>();
 
             RectTransform title = Row("Title", rect, 0f, TitleHeight);
             DragHandle drag = title.gameObject.AddComponent<DragHandle>();
@@ -140,8 +138,8 @@ namespace TerraChat.UI
 
         internal void Dispose()
         {
-            if (root)
-                UnityEngine.Object.Destroy(root);
+            if (rect)
+                UnityEngine.Object.Destroy(rect.gameObject);
         }
 
         private void Refresh()

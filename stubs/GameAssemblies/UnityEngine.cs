@@ -25,6 +25,7 @@ namespace UnityEngine
                 foreach (Transform child in go.transform.children.ToArray()) Destroy(child.gameObject);
                 foreach (Component c in go.components.ToArray()) Destroy(c);
                 if (go.transform.parent != null) go.transform.parent.children.Remove(go.transform);
+                go.transform.destroyed = true;
             }
             else if (o is Component component && !(o is Transform))
             {
