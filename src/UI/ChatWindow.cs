@@ -17,6 +17,7 @@ namespace TerraChat.UI
         private const float TitleHeight = 24f;
         private const float TabHeight = 24f;
         private const float InputHeight = 28f;
+        private const float StateWidth = 100f;
         // A window with no new line for this long, and nothing open or hovered, fades to IdleOpacity.
         private const double IdleSeconds = 5;
 
@@ -77,25 +78,32 @@ namespace TerraChat.UI
                 plugin.WindowX.Value = rect.anchoredPosition.x;
                 plugin.WindowY.Value = rect.anchoredPosition.y;
             };
-            NewText("Name", title, font, 16f).text = TerraChatPlugin.PluginName;
-            status = NewText("State", title, font, 16f);
+            // The name fills the bar left of the state, so a press on the state toggles and one elsewhere drags.
+            Place(NewText("Name", title, font, 16f, TextAlignmentOptions.Left), new Vector2(0f, 0f), new Vector2(1f, 1f), new Vector2(0f, 0.5f), new Vector2(-StateWidth, 0f))
+                .text = TerraChatPlugin.PluginName;
+            status = Place(NewText("State", title, font, 16f, TextAlignmentOptions.Right), new Vector2(1f, 0f), new Vector2(1f, 1f), new Vector2(1f, 0.5f), new Vector2(StateWidth, 0f));
             status.gameObject.AddComponent<Button>().onClick.AddListener(() => plugin.SetOnline(!plugin.StayOnline.Value));
 
             tabRow = Row("Tabs", rect, TitleHeight, TabHeight);
-            messages = NewText("Messages", Row("Lines", rect, TitleHeight + TabHeight, height - TitleHeight - TabHeight - InputHeight), font, plugin.FontSize.Value);
+            // The newest line is the bottom one; the row cuts the oldest off at its top.
+            RectTransform lines = Row("Lines", rect, TitleHeight + TabHeight, height - TitleHeight - TabHeight - InputHeight);
+            lines.gameObject.AddComponent<RectMask2D>();
+            messages = NewText("Messages", lines, font, plugin.FontSize.Value, TextAlignmentOptions.BottomLeft);
             messages.gameObject.AddComponent<NameLinkClick>().Clicked = OnLink;
 
             RectTransform inputRow = Row("Input", rect, height - InputHeight, InputHeight);
             input = inputRow.gameObject.AddComponent<TMP_InputField>();
-            input.textComponent = NewText("Text", inputRow, font, plugin.FontSize.Value);
+            input.textComponent = NewText("Text", inputRow, font, plugin.FontSize.Value, TextAlignmentOptions.Left);
             inputRow.gameObject.SetActive(false);
 
             RectTransform panel = Row("Info", rect, TitleHeight, height - TitleHeight);
             info = panel.gameObject;
             info.AddComponent<Image>().color = new Color(0f, 0f, 0f, 0.95f);
             info.AddComponent<Button>().onClick.AddListener(() => info.SetActive(false));
-            infoTitle = NewText("Title", panel, font, plugin.FontSize.Value + 2f);
-            infoBody = NewText("Body", panel, font, plugin.FontSize.Value);
+            infoTitle = Place(NewText("Title", panel, font, plugin.FontSize.Value + 2f, TextAlignmentOptions.Left),
+                new Vector2(0f, 1f), new Vector2(1f, 1f), new Vector2(0.5f, 1f), new Vector2(0f, TitleHeight));
+            infoBody = Place(NewText("Body", panel, font, plugin.FontSize.Value, TextAlignmentOptions.TopLeft),
+                new Vector2(0f, 0f), new Vector2(1f, 1f), new Vector2(0.5f, 0f), new Vector2(0f, -TitleHeight));
             info.SetActive(false);
         }
 
@@ -180,10 +188,9 @@ namespace TerraChat.UI
             for (int i = 0; i < visible.Count; i++)
             {
                 string id = visible[i].Id;
-                TMP_Text label = NewText("Tab " + id, tabRow, runes ? runes : font, 15f);
-                RectTransform tabRect = (RectTransform)label.transform;
-                tabRect.anchoredPosition = new Vector2(i * width, 0f);
-                tabRect.sizeDelta = new Vector2(width, TabHeight);
+                TMP_Text label = Place(NewText("Tab " + id, tabRow, runes ? runes : font, 15f, TextAlignmentOptions.Center),
+                    new Vector2(0f, 0f), new Vector2(0f, 1f), new Vector2(0f, 0.5f), new Vector2(width, 0f));
+                ((RectTransform)label.transform).anchoredPosition = new Vector2(i * width, 0f);
                 label.gameObject.AddComponent<Button>().onClick.AddListener(() => plugin.State.Select(id));
                 tabLabels.Add(label);
             }
@@ -239,11 +246,24 @@ namespace TerraChat.UI
             return row;
         }
 
-        private static TMP_Text NewText(string name, Transform parent, TMP_FontAsset face, float size)
+        // A text filling its parent; it takes presses over its whole rect.
+        private static TMP_Text NewText(string name, Transform parent, TMP_FontAsset face, float size, TextAlignmentOptions alignment)
         {
             TextMeshProUGUI text = NewUi(name, parent).gameObject.AddComponent<TextMeshProUGUI>();
             text.font = face;
             text.fontSize = size;
+            text.alignment = alignment;
+            return Place(text, new Vector2(0f, 0f), new Vector2(1f, 1f), new Vector2(0.5f, 0.5f), new Vector2(0f, 0f));
+        }
+
+        // Anchors a text between two points of its parent, given as fractions of it, and sizes it past them.
+        private static TMP_Text Place(TMP_Text text, Vector2 anchorMin, Vector2 anchorMax, Vector2 pivot, Vector2 size)
+        {
+            RectTransform place = (RectTransform)text.transform;
+            place.anchorMin = anchorMin;
+            place.anchorMax = anchorMax;
+            place.pivot = pivot;
+            place.sizeDelta = size;
             return text;
         }
     }

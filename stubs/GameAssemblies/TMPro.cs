@@ -33,6 +33,8 @@ namespace TMPro
         }
     }
 
+    public enum TextAlignmentOptions { TopLeft, Left, Center, Right, BottomLeft }
+
     public struct TMP_LinkInfo
     {
         internal string id;
@@ -55,6 +57,7 @@ namespace TMPro
 
         public TMP_FontAsset font { get; set; }
         public float fontSize { get; set; }
+        public TextAlignmentOptions alignment { get; set; }
         public TMP_TextInfo textInfo { get; } = new TMP_TextInfo();
 
         public string text

@@ -55,6 +55,9 @@ namespace UnityEngine.UI
         public Color color { get; set; }
     }
 
+    // Clips its children to its rect when drawn; nothing is drawn here.
+    public class RectMask2D : Behaviour { }
+
     public class Button : Behaviour, IPointerClickHandler
     {
         public class ButtonClickedEvent : UnityEvent { }
