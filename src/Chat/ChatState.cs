@@ -213,6 +213,9 @@ namespace TerraChat.Chat
                 if (int.TryParse(part.Trim(), out channel))
                     muted.Add(channel);
             }
+            // As in SetMuted, a muted open tab falls back to Local.
+            if (ActiveTab.Channel != 0 && muted.Contains(ActiveTab.Channel))
+                ActiveTabId = LocalTab;
             Changed();
         }
 

@@ -62,8 +62,10 @@ namespace TerraChat.Tests
             s.AddChannelMessage(2, "Bob", "lost");
             Assert.Empty(s.Tab("g2").Lines);
             Assert.Equal("local,g1,g3,g4,pm", Tabs(s));
+            s.Select("g4");
             s.SetMutedFromConfig("4, 2,x");
             Assert.Equal("2,4", s.MutedToConfig());
+            Assert.Equal("local", s.ActiveTabId);
         }
 
         [Fact]
