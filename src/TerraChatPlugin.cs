@@ -88,7 +88,7 @@ namespace TerraChat
       pmHistory = new PmHistory(Path.Combine(Paths.ConfigPath, PluginName, "pm-history"));
       // Applies every Harmony patch class in this assembly.
       new Harmony(PluginGuid).PatchAll(typeof(TerraChatPlugin).Assembly);
-      Log.LogInfo("TerraChat 1.4.1 loaded.");
+      Log.LogInfo(PluginName + " " + PluginVersion + " loaded.");
     }
 
     private void Update()
@@ -177,7 +177,7 @@ namespace TerraChat
         Log.LogWarning("TerraChat could not get a Steam ticket; the server will only accept an already verified player.");
       // A provisional name, which the welcome frame may replace with the name the server assigned.
       ConnectedName = name;
-      var header = new JObject
+      var hello = new JObject
       {
         ["t"] = "hello",
         ["v"] = ProtocolVersion,
@@ -189,8 +189,8 @@ namespace TerraChat
       };
       // With no ticket, the hello frame is still sent, just without the "steam" field.
       if (steamTicket.Ticket != null)
-        header["steam"] = steamTicket.Ticket;
-      Relay.Start(ServerUrl.Value, header);
+        hello["steam"] = steamTicket.Ticket;
+      Relay.Start(ServerUrl.Value, hello);
     }
 
     private string ResolveName()
@@ -236,7 +236,7 @@ namespace TerraChat
           Log.LogInfo("TerraChat connected as " + ConnectedName + ".");
           string role = (string)m["role"];
           if (role == "admin" || role == "mod")
-            State.AddSystem("You are a TerraChat " + (role == "admin" ? "admin. Type !admin for your commands." : "moderator. Type !admin for your commands."), "local");
+            State.AddSystem("You are a TerraChat " + (role == "admin" ? "admin. " + CommandParser.AdminHelp : "moderator. " + CommandParser.ModeratorHelp), "local");
           string motd = (string)m["motd"];
           if (!string.IsNullOrEmpty(motd))
             State.AddSystem(motd, "local");
@@ -378,7 +378,7 @@ namespace TerraChat
         case ChatCommandKind.None: return;
         case ChatCommandKind.Local: SendLocal(command.Text); return;
         case ChatCommandKind.Help:
-          State.AddSystem("TerraChat: Enter opens chat, Tab switches tabs. /g1 /g2 /g3 text = global channel, /g4 text = Heim (linked to Discord), /pm Name text (\"quoted name\" if it has spaces), /r text = reply, /who = online players, /rank [Name] = rank badge and title, /discord = our Discord invite, /tc mute 2 | /tc unmute 2 = mute a channel, /tc link | /tc unlink = Discord profile, /tc name discord | /tc name valheim = chat under your Discord or Valheim name (needs /tc link), /tc help, !info = chat rules. Other / commands go to Valheim chat.");
+          State.AddSystem(CommandParser.HelpText);
           return;
         case ChatCommandKind.Error:
           State.AddSystem(command.Text);
