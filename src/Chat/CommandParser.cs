@@ -61,9 +61,9 @@ namespace TerraChat.Chat
                 return new ChatCommand { Kind = ChatCommandKind.None };
             if (trimmed[0] == '/')
             {
-                string command, rest;
+                string rest;
                 // The command word is case-insensitive: "/G2" works like "/g2".
-                command = FirstWord(trimmed, out rest).ToLowerInvariant();
+                string command = FirstWord(trimmed, out rest).ToLowerInvariant();
                 switch (command)
                 {
                     case "/g1": case "/g2": case "/g3": case "/g4":
@@ -80,10 +80,9 @@ namespace TerraChat.Chat
                     case "/who":
                         return new ChatCommand { Kind = ChatCommandKind.Who };
                     case "/rank":
-                        string target;
                         // Target is empty when no name follows; anything after the name is
                         // ignored.
-                        return new ChatCommand { Kind = ChatCommandKind.Rank, Target = ReadName(rest, out target) };
+                        return new ChatCommand { Kind = ChatCommandKind.Rank, Target = ReadName(rest, out _) };
                     case "/discord":
                         return new ChatCommand { Kind = ChatCommandKind.DiscordInvite };
                     case "/tc":
@@ -114,8 +113,8 @@ namespace TerraChat.Chat
 
         private static ChatCommand TerraChatCommand(string rest)
         {
-            string sub, argument;
-            sub = FirstWord(rest, out argument).ToLowerInvariant();
+            string argument;
+            string sub = FirstWord(rest, out argument).ToLowerInvariant();
             switch (sub)
             {
                 case "help":
@@ -156,8 +155,8 @@ namespace TerraChat.Chat
 
         private static ChatCommand Admin(string command, string args)
         {
-            string target, rest;
-            target = ReadName(args, out rest);
+            string rest;
+            string target = ReadName(args, out rest);
             // Only mute and ban mention minutes in the usage text.
             if (target.Length == 0)
                 return ChatCommand.Error("Usage: /tc " + command + " Name" + (command == "mute" || command == "ban" ? " [minutes]" : ""));
@@ -171,8 +170,8 @@ namespace TerraChat.Chat
 
         private static ChatCommand PrivateMessage(string rest)
         {
-            string target, text;
-            target = ReadName(rest, out text);
+            string text;
+            string target = ReadName(rest, out text);
             // Both a name and text are required.
             if (target.Length == 0 || text.Length == 0)
                 return ChatCommand.Error("Usage: /pm Name text");
