@@ -239,8 +239,8 @@ namespace TerraChat.Chat
             // also gets the first.
             var color = ChannelColors[Math.Max(0, channel - 1) % ChannelColors.Length];
             var author = fromDiscord
-                ? Ranks.BadgeMarkup(rank) + "<color=#8ea1e1>[D] " + Clean(from) + "</color>"
-                : Ranks.BadgeMarkup(rank) + "<color=orange>" + NameLink(from) + "</color>" +
+                ? Ranks.BadgeMarkup(rank) + "<color=" + DiscordColor + ">[D] " + Clean(from) + "</color>"
+                : Ranks.BadgeMarkup(rank) + "<color=" + NameColor + ">" + NameLink(from) + "</color>" +
                   (fromApp ? " <color=#a0a8b0><size=80%>(Privebexs)</size></color>" : "");
             Append(tab, author + ": <color=" + color + ">" + Clean(text) + "</color>");
         }

@@ -29,7 +29,7 @@ namespace TerraChat.Chat
         public List<string> Lines { get; }
 
         /// <summary>
-        /// Builds an info box from an `info` protocol frame. Returns null
+        /// Builds an info box from a `window` protocol frame. Returns null
         /// when the frame carries nothing displayable.
         /// </summary>
         public static InfoText FromFrame(JObject frame)

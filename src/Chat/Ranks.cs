@@ -194,8 +194,8 @@ namespace TerraChat.Chat
                 {
                     // Fallback entries may be bare names or objects with a name, and always carry
                     // rank 0.
-                    string name2 = n.Type == JTokenType.String ? (string)n : (string)n["name"];
-                    if (!string.IsNullOrEmpty(name2)) result.Add(new OnlinePerson { Name = name2 });
+                    string name = n.Type == JTokenType.String ? (string)n : (string)n["name"];
+                    if (!string.IsNullOrEmpty(name)) result.Add(new OnlinePerson { Name = name });
                 }
             return result;
         }
@@ -237,7 +237,7 @@ namespace TerraChat.Chat
             bool own = string.IsNullOrEmpty(info.Name);
             string prefix = own ? "" : ChatState.Clean(info.Name) + ": ";
             string title = !string.IsNullOrEmpty(info.Title) ? info.Title : TitleFor(info.Tier, tiers);
-            string tag = info.Tier > 0 ? BadgeMarkup(info.Tier) + "<color=" + GoldColor + ">" + ChatState.Clean(title) + "</color>" : "<color=" + GreyColor + ">No Rank</color>";
+            string tag = info.Tier > 0 ? BadgeMarkup(info.Tier) + "<color=" + GoldColor + ">" + ChatState.Clean(title) + "</color>" : "<color=" + GreyColor + ">" + NoRank + "</color>";
             lines.Add(prefix + tag);
             if (info.Penalty > 0)
                 lines.Add(PenaltyLine(own));

@@ -30,8 +30,7 @@ namespace TerraChat.UI
         {
             if (eventData.button != PointerEventData.InputButton.Left) return;
             TMP_Text text = GetComponent<TMP_Text>();
-            Camera pressCamera = eventData.pressEventCamera;
-            int index = TMP_TextUtilities.FindIntersectingLink(text, eventData.position, pressCamera);
+            int index = TMP_TextUtilities.FindIntersectingLink(text, eventData.position, eventData.pressEventCamera);
             if (index < 0) return;
             string id = text.textInfo.linkInfo[index].GetLinkID();
             if (Clicked != null) Clicked(id);
