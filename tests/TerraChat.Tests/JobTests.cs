@@ -11,11 +11,11 @@ using Xunit;
 
 namespace TerraChat.Tests
 {
-    // One test a job of shared/DESIGN.md, through the start's world, keys and clicks.
+    // One test for each thing the plugin does, through the start's world, keys and clicks.
     public class JobTests
     {
         [Fact]
-        public void J01_LoadBindsConfigAndReadsMutes()
+        public void LoadBindsConfigAndReadsMutes()
         {
             using (World w = new World("Token = NOT-HEX\n[Channels]\nMuted = 2\n"))
             {
@@ -30,7 +30,7 @@ namespace TerraChat.Tests
         }
 
         [Fact]
-        public void J02_ConnectSendsHelloReconnectsAndStopsOnFatal()
+        public void ConnectSendsHelloReconnectsAndStopsOnFatal()
         {
             using (World w = new World())
             {
@@ -49,7 +49,7 @@ namespace TerraChat.Tests
         }
 
         [Fact]
-        public void J03_WelcomeShowsDiscordTabAndLocalLines()
+        public void WelcomeShowsDiscordTabAndLocalLines()
         {
             using (World w = new World())
             {
@@ -66,7 +66,7 @@ namespace TerraChat.Tests
         }
 
         [Fact]
-        public void J04_ChannelChatSendsSayAndShowsMessages()
+        public void ChannelChatSendsSayAndShowsMessages()
         {
             using (World w = new World())
             {
@@ -85,7 +85,7 @@ namespace TerraChat.Tests
         }
 
         [Fact]
-        public void J05_PrivateMessages()
+        public void PrivateMessages()
         {
             using (World w = new World())
             {
@@ -106,7 +106,7 @@ namespace TerraChat.Tests
         }
 
         [Fact]
-        public void J06_PmHistoryIsSavedAndLoadedPerCharacter()
+        public void PmHistoryIsSavedAndLoadedPerCharacter()
         {
             string folder;
             using (World w = new World())
@@ -128,7 +128,7 @@ namespace TerraChat.Tests
         }
 
         [Fact]
-        public void J07_WhoShowsRosterWithBadgesAndAppTags()
+        public void WhoShowsRosterWithBadgesAndAppTags()
         {
             using (World w = new World())
             {
@@ -139,7 +139,7 @@ namespace TerraChat.Tests
         }
 
         [Fact]
-        public void J08_RankCardChangeLineAndNoRanks()
+        public void RankCardChangeLineAndNoRanks()
         {
             using (World w = new World())
             {
@@ -153,7 +153,7 @@ namespace TerraChat.Tests
         }
 
         [Fact]
-        public void J09_DiscordInviteLinkAndUnlink()
+        public void DiscordInviteLinkAndUnlink()
         {
             using (World w = new World())
             {
@@ -175,7 +175,7 @@ namespace TerraChat.Tests
         }
 
         [Fact]
-        public void J10_NameChoice()
+        public void NameChoice()
         {
             using (World w = new World())
             {
@@ -191,7 +191,7 @@ namespace TerraChat.Tests
         }
 
         [Fact]
-        public void J11_ChannelMuteHidesTabAndIsSaved()
+        public void ChannelMuteHidesTabAndIsSaved()
         {
             using (World w = new World())
             {
@@ -207,7 +207,7 @@ namespace TerraChat.Tests
         }
 
         [Fact]
-        public void J12_ModerationSendsAdminFrames()
+        public void ModerationSendsAdminFrames()
         {
             using (World w = new World())
             {
@@ -222,7 +222,7 @@ namespace TerraChat.Tests
         }
 
         [Fact]
-        public void J13_ServerInfoCommandsAndInfoPanel()
+        public void ServerInfoCommandsAndInfoPanel()
         {
             using (World w = new World())
             {
@@ -238,7 +238,7 @@ namespace TerraChat.Tests
         }
 
         [Fact]
-        public void J14_ServerNoticesAndErrors()
+        public void ServerNoticesAndErrors()
         {
             using (World w = new World())
             {
@@ -257,7 +257,7 @@ namespace TerraChat.Tests
         }
 
         [Fact]
-        public void J15_LocalChatGoesThroughTheGameAndHelp()
+        public void LocalChatGoesThroughTheGameAndHelp()
         {
             using (World w = new World())
             {
@@ -272,7 +272,7 @@ namespace TerraChat.Tests
         }
 
         [Fact]
-        public void J16_TitleBarStateTogglesOnlineAndOfflineReplies()
+        public void TitleBarStateTogglesOnlineAndOfflineReplies()
         {
             using (World w = new World())
             {
@@ -288,7 +288,7 @@ namespace TerraChat.Tests
         }
 
         [Fact]
-        public void J17_WindowPlacementDragLinksKeysAndBadges()
+        public void WindowPlacementDragLinksKeysAndBadges()
         {
             using (World w = new World("[Window]\nX = 100\nY = 50\nWidth = 400\nHeight = 200\nIdleOpacity = 0.3\nBackgroundOpacity = 0.5\nFontSize = 20\n[Ranks]\nShowBadges = false\n"))
             {
@@ -314,7 +314,7 @@ namespace TerraChat.Tests
         }
 
         [Fact]
-        public void J18_GameChatHiddenBindsRunFocusAndCursor()
+        public void GameChatHiddenBindsRunFocusAndCursor()
         {
             using (World w = new World())
             {
@@ -333,7 +333,7 @@ namespace TerraChat.Tests
         }
 
         [Fact]
-        public void J19_ShutdownStopsRelayAndCancelsTicket()
+        public void ShutdownStopsRelayAndCancelsTicket()
         {
             using (World w = new World())
             {

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace TerraChat.Tests
 {
-    // The rules the jobs rest on: parsing, the chat model, ranks, info boxes and PM history.
+    // The rules the plugin rests on: parsing, the chat model, ranks, info boxes and PM history.
     public class ModelTests
     {
         [Theory]
