@@ -7,8 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Steamworks;
-using UnityEngine;
 
 namespace TerraChat.Net
 {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using HarmonyLib;
-using TMPro;
 using UnityEngine;
 
 namespace TerraChat.Patches
